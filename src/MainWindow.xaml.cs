@@ -173,6 +173,7 @@ namespace FENVOMEX.Launcher.Wpf
             LegacyPostProcessing.IsChecked = config.OldPostProcessFX;
             LowQualityRendering.IsChecked = config.UseLowQualityRendering;
             ForcePCMode.IsChecked = config.Force_PC;
+            EnhancedLoggingCheckBox.IsChecked = config.EnhancedLogging;
         }
 
         private ILauncherSettings CreateSettings() {

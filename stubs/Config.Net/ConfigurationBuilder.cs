@@ -24,7 +24,7 @@ public class ConfigurationBuilder<T> where T : class {
 /// Every get reads the property's key from the file (no file or no key: the type's default);
 /// every set writes the file at once.
 /// </summary>
-public class JsonFileConfiguration : DispatchProxy {
+internal class JsonFileConfiguration : DispatchProxy {
     internal string FilePath;
 
     protected override object Invoke(MethodInfo method, object[] args) {

@@ -1,12 +1,10 @@
 // Stand-in for MHLab.Patch.Core: what a downloader offers, the speed meter it feeds and the network checks.
-using System.Net;
 using System.Net.NetworkInformation;
 using MHLab.Patch.Core.Utilities;
 
 namespace MHLab.Patch.Core.Client.IO;
 
 public interface IDownloader {
-    NetworkCredential Credentials { get; set; }
     DownloadSpeedMeter DownloadSpeedMeter { get; }
 
     event EventHandler DownloadComplete;
@@ -40,7 +38,7 @@ public interface INetworkChecker {
 }
 
 public class NetworkChecker : INetworkChecker {
-    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(10) };
+    private static readonly HttpClient Client = new();
 
     public bool IsNetworkAvailable() => NetworkInterface.GetIsNetworkAvailable();
 
