@@ -71,12 +71,13 @@ public class JobTests {
     }
 
     [Fact]
-    public async Task TestLogin_GivesStaffToken_AndNullWhenRefusedOrUnreachable() {
+    public async Task TestLogin_GivesTokenAndUserType_AndNullWhenRefusedOrUnreachable() {
         using var env = new LauncherEnvironment();
 
         var staff = await Auth.Login("ada", "secret");
         Assert.False(string.IsNullOrEmpty(staff.token));
         Assert.Equal(UserType.Staff, staff.GetUserType());
+        Assert.Equal(UserType.User, (await Auth.Login("bob", "pw")).GetUserType());
 
         Assert.Null(await Auth.Login("ada", "wrong"));
 

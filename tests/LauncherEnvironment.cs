@@ -29,7 +29,7 @@ public sealed class LauncherEnvironment : IDisposable {
     public LauncherEnvironment() {
         Directory.CreateDirectory(Path.Combine(Data, "patcher", "Updater"));
         Directory.CreateDirectory(Path.Combine(Data, "dev", "Updater"));
-        Write("users.json", """[{"username": "ada", "password": "secret", "role": "staff"}]""");
+        Write("users.json", """[{"username": "ada", "password": "secret", "role": "staff"}, {"username": "bob", "password": "pw", "role": "user"}]""");
         _server = new LauncherServer.LauncherServer(Data, new Uri(ServerUrl).Port);
         _server.Start();
         var live = ServerUrl + "patcher/";

@@ -5,11 +5,12 @@ namespace FENVOMEX.Launcher.Wpf.Tests;
 
 public class UtilitiesTests {
     [Fact]
-    public void RememberedPassword_DecryptsBack_AndIsNotStoredInPlainText() {
+    public void RememberedPassword_DecryptsBack_IsNotStoredInPlainText_AndForeignTextGivesEmpty() {
         var stored = DataStore.EncryptString(DataStore.ToSecureString("hunter2-password"));
 
         Assert.DoesNotContain("hunter2", stored);
         Assert.Equal("hunter2-password", DataStore.ToInsecureString(DataStore.DecryptString(stored)));
+        Assert.Equal("", DataStore.ToInsecureString(DataStore.DecryptString("not what EncryptString wrote")));
     }
 
     [Fact]
