@@ -25,8 +25,9 @@ public static class FilesManager {
             if (createIfMissing) {
                 Directory.CreateDirectory(path);
             }
-            File.Delete(File.Create(Path.Combine(path, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose).Name);
-            return true;
+            using (File.Create(Path.Combine(path, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) {
+                return true;
+            }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
             return false;
