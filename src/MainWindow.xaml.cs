@@ -149,7 +149,7 @@ namespace FENVOMEX.Launcher.Wpf
             else {
                 MonitorSelector.SelectedIndex = monitorIndex;
             }
-            WindowModeSelector.ItemsSource = Enum.GetValues(typeof(WindowMode)) as WindowMode[];
+            WindowModeSelector.ItemsSource = Enum.GetValues<WindowMode>();
             // The stored enum value is used as a list position, which matches only while
             // WindowMode values run 0, 1, 2… in declaration order.
             WindowModeSelector.SelectedIndex = (int)config.WindowMode;
@@ -158,8 +158,8 @@ namespace FENVOMEX.Launcher.Wpf
             // userType is known before CreateSettings picks the branch URL.
             if (config.Remember_Me) {
                 Account_Username.Text = config.Username;
-                var temp = DataStore.DecryptString(config.Password);
-                Account_Password.Password = DataStore.ToInsecureString(temp);
+                var securePassword = DataStore.DecryptString(config.Password);
+                Account_Password.Password = DataStore.ToInsecureString(securePassword);
 
                 SetupUserType();
             }
@@ -191,7 +191,7 @@ namespace FENVOMEX.Launcher.Wpf
                 remote_url = remote_url.Replace("patcher/", "dev/");
                 gameFolder = "Dev";
             }
-            var settings = new LauncherSettings {
+            return new LauncherSettings {
                 RemoteUrl = remote_url,
                 GameFolderName = gameFolder,
                 PatchDownloadAttempts = 3, 
@@ -199,8 +199,6 @@ namespace FENVOMEX.Launcher.Wpf
                 RootPath = FilesManager.SanitizePath(DirectoriesManager.GetCurrentDirectory()),
                 DebugMode = false
             };
-
-            return settings;
         }
 
         private void Initialize(ILauncherSettings settings) {
@@ -581,13 +579,12 @@ namespace FENVOMEX.Launcher.Wpf
             // The guest prompt appears only when a field is blank. A failed login with filled
             // fields still launches, just without login arguments.
             if (!string.IsNullOrWhiteSpace(Account_Username.Text) && !string.IsNullOrWhiteSpace(Account_Password.Password)) {
-                var loginTest = Login(Account_Username.Text, Account_Password.Password);
-                await loginTest;
+                var loginResult = await Login(Account_Username.Text, Account_Password.Password);
 
-                if (loginTest.Result != null) {
+                if (loginResult != null) {
                     var usernameParts = Account_Username.Text.Split(' ');
                     if (usernameParts != null && usernameParts.Length > 0) {
-                        loginInfo = $"-launcherToken {loginTest.Result.token} -launcherUsername \"{Account_Username.Text}\"";
+                        loginInfo = $"-launcherToken {loginResult.token} -launcherUsername \"{Account_Username.Text}\"";
                     }
                 }
             }
@@ -765,12 +762,11 @@ namespace FENVOMEX.Launcher.Wpf
         private async void TestLoginButton_Click(object sender, RoutedEventArgs e) {
             TestLoginButton.IsEnabled = false;
             TestLoginButton.Content = "Testing...";
-            var loginTest = Login(Account_Username.Text, Account_Password.Password);
+            var loginResult = await Login(Account_Username.Text, Account_Password.Password);
 
-            await loginTest;
             TestLoginButton.IsEnabled = true;
             // A null result means the login failed.
-            TestLoginButton.Content = loginTest.Result == null? "Failed!" : "Success!";
+            TestLoginButton.Content = loginResult == null? "Failed!" : "Success!";
         }
 
         private void PatreonLogo_MouseUp(object sender, MouseButtonEventArgs e) {
@@ -799,9 +795,7 @@ namespace FENVOMEX.Launcher.Wpf
                 return;
             }
 
-            var staffTest = Login(Account_Username.Text, Account_Password.Password);
-            staffTest.Wait();
-            var result = staffTest.Result;
+            var result = Login(Account_Username.Text, Account_Password.Password).Result;
             if (result != null) {
                 userType = result.GetUserType();
                 userToken = result.token;
@@ -838,8 +832,7 @@ namespace FENVOMEX.Launcher.Wpf
             if (_context == null) {
                 return;
             }
-            var index = StaffBranchPicker.SelectedIndex;
-            config.Branch = index;
+            config.Branch = StaffBranchPicker.SelectedIndex;
             Initialize(CreateSettings());
 
             StartUpdateProcess();
