@@ -240,14 +240,14 @@ namespace FENVOMEX.Launcher.Wpf
             // replaced, so it must restart.
             _context.Runner.PerformedStep += (sender, updater) => {
                 if (_context.IsDirty(out var reasons, out var args)) {
-                    var r = string.Empty;
+                    var replacedFiles = string.Empty;
                     foreach (var reason in reasons) {
-                        r += reason + ", ";
+                        replacedFiles += reason + ", ";
                     }
                     // Drops the trailing ", ". Reasons a and b give "a, b, " and then "a, b".
-                    r = r.Substring(0, r.Length - 2);
+                    replacedFiles = replacedFiles.Substring(0, replacedFiles.Length - 2);
 
-                    _context.Logger.Debug($"Context is set to dirty: updater restart required. The files [{r}] have been replaced.");
+                    _context.Logger.Debug($"Context is set to dirty: updater restart required. The files [{replacedFiles}] have been replaced.");
 
                     // A safe-mode definition names another executable to run in place of the
                     // launcher.
